@@ -1,0 +1,5 @@
+namespace PhoneCrmPc.Core.Data;
+
+public sealed partial class Repository
+{
+}
