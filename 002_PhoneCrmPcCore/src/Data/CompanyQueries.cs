@@ -59,3 +59,15 @@ public sealed class CompanySummary
     public List<CompanySiteAddress> Addresses { get; } = [];
     public List<ContactListItem> MissingAddress { get; } = [];
 }
+
+/// <summary>One fact kept on a company card.</summary>
+public sealed record CompanyFact(long Id, string Label, string Value);
+
+/// <summary>A contact that works at the company.</summary>
+public sealed record CompanyMemberItem(string Id, string Uuid, string Name, string JobTitle, long AvatarColor);
+
+/// <summary>One line of the company's activity timeline.</summary>
+public sealed record CompanyActivityRow(string Kind, string Text, long At, string? ContactId);
+
+/// <summary>One postal address of a company site.</summary>
+public sealed record CompanySiteAddress(string Label, string Address);
