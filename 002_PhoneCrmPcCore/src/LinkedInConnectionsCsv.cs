@@ -63,8 +63,8 @@ public static class LinkedInConnectionsCsv
         return list;
     }
 
-    /// <summary>RFC-4180 subset: quoted fields with "" escapes, commas, \r\n.</summary>
-    internal static List<List<string>> ParseCsv(string text)
+    /// <summary>RFC-4180 subset: quoted fields with "" escapes, commas (or the given separator), \r\n.</summary>
+    internal static List<List<string>> ParseCsv(string text, char separator = ',')
     {
         var rows = new List<List<string>>();
         var row = new List<string>();
@@ -94,10 +94,10 @@ public static class LinkedInConnectionsCsv
                 else field.Append(ch);
                 continue;
             }
+            if (ch == separator) { EndField(); continue; }
             switch (ch)
             {
                 case '"': quoted = true; break;
-                case ',': EndField(); break;
                 // A bare \r outside quotes is dropped, so \r\n and \n both end a row; inside
                 // quotes it is kept.
                 case '\r': break;

@@ -103,7 +103,7 @@ public partial class LinkedInCsvDialog : FluentWindow
                     if (detail == null) { skipped++; continue; }
                     var changed = LinkedInImportWriter.Complete(_repo, id, detail,
                         position: row.Position, company: row.Company, email: row.Email, phone: null,
-                        linkedinUrl: row.Url, twitterUrl: null, source: "Localisation");
+                        linkedinUrl: row.Url, location: null, locationLabel: "Localisation");
                     // A matched row that adds nothing new counts as skipped, not updated.
                     if (changed.Count > 0) updated++; else skipped++;
                 }
@@ -120,7 +120,7 @@ public partial class LinkedInCsvDialog : FluentWindow
                         if (detail != null)
                             LinkedInImportWriter.Complete(_repo, cid, detail,
                                 position: row.Position, company: null, email: row.Email, phone: null,
-                                linkedinUrl: row.Url, twitterUrl: null, source: "Localisation");
+                                linkedinUrl: row.Url, location: null, locationLabel: "Localisation");
                     }
                     created++;
                 }
