@@ -29,11 +29,6 @@ namespace PhoneCrmPc.Views
         public BatchEnrichmentPlaceholderVm ViewModel { get; } = new();
     }
     public class BatchEnrichmentPlaceholderVm { public bool Applied { get; } }
-    public static class VeilleAttach
-    {
-        public static string BuildNote(string title, string source, string date, string url) => "";
-        public static string? AddToContacts(Repository repo, string entity, string entityKind, string note, Window? owner) => null;
-    }
 }
 
 namespace PhoneCrmPc.ViewModels
@@ -66,6 +61,13 @@ namespace PhoneCrmPc.ViewModels
 
 namespace PhoneCrmPc
 {
+    // Seam: PhoneCrmPc.Views.VeilleAttach. Placed here because VeilleViewModel has no
+    // "using PhoneCrmPc.Views;" (the screens side settles that with the real class).
+    public static class VeilleAttach
+    {
+        public static string BuildNote(string title, string source, string date, string url) => "";
+        public static string? AddToContacts(Repository repo, string entity, string entityKind, string note, Window? owner) => null;
+    }
     public static class EnrichmentRunner
     {
         public static Task RunAsync(List<BatchContact> batch, Repository repo, string serverUrl, string secret) => Task.CompletedTask;

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Net.Http;
 using System.Text;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
