@@ -21,7 +21,7 @@ internal static class AudioDecode
         var list = new List<float>(16000 * 30);
         var buf = new float[16000];
         int n;
-        while ((n = sp.Read(buf, 0, buf.Length)) > 0)
+        while ((n = sp.Read(buf.AsSpan(0, buf.Length))) > 0)
             list.AddRange(n == buf.Length ? buf : buf[..n]);
         return list.ToArray();
     }

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text;
+using System.Net.Http;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

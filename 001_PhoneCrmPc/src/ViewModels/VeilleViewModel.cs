@@ -6,6 +6,7 @@ using PhoneCrmPc.Core;
 using PhoneCrmPc.Core.Data;
 using PhoneCrmPc.Core.Sync;
 using PhoneCrmPc.Localization;
+using PhoneCrmPc.Views;
 
 namespace PhoneCrmPc.ViewModels;
 

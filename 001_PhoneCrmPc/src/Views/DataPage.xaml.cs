@@ -26,6 +26,16 @@ public partial class DataPage : Page
         if (DataContext is DataViewModel vm) vm.Reload();
     }
 
+    // LinkedIn's exported Connections.csv, beside the generic import.
+    void OnLinkedInCsvClick(object sender, RoutedEventArgs e)
+    {
+        var repo = SyncCoordinator.Instance.Repository;
+        if (repo is null) return;
+        var dlg = new LinkedInCsvDialog(repo) { Owner = Window.GetWindow(this) };
+        dlg.ShowDialog();
+        if (dlg.Imported && DataContext is DataViewModel vm) vm.Reload();
+    }
+
     void OnDuplicatesClick(object sender, RoutedEventArgs e)
     {
         var repo = SyncCoordinator.Instance.Repository;
