@@ -45,7 +45,8 @@ public sealed partial class ReviewViewModel : ObservableObject
     private void AcceptAll(ReviewEntry? entry)
     {
         if (entry is null) return;
-        foreach (var s in entry.Suggestions) s.Decision = ReviewDecision.Accepted;
+        // What the user already rejected stays rejected.
+        foreach (var s in entry.Suggestions.Where(s => s.Decision == ReviewDecision.Pending)) s.Decision = ReviewDecision.Accepted;
         ReviewQueue.Instance.RaiseChanged();
     }
 
