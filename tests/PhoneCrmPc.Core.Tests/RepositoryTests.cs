@@ -57,7 +57,7 @@ public sealed class RepositoryTests
         Assert.Equal(["Zoé Abel", "Adam de Zeller"],
             NameSortScope(NameSort.OrderLast, () => repo.GetContacts().Select(c => c.Name).ToList()));
         Assert.Equal("Zoé Abel", Assert.Single(repo.GetContacts("batiment")).Name);
-        Assert.Equal("Adam de Zeller", Assert.Single(repo.GetContacts("4567")).Name);
+        Assert.Equal("Adam de Zeller", Assert.Single(repo.GetContacts("01 23 45")).Name);
     }
 
     private static T NameSortScope<T>(string order, Func<T> f)

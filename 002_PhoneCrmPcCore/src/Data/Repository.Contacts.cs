@@ -18,7 +18,8 @@ public sealed partial class Repository
     public List<ContactListItem> GetContacts(string? query = null)
     {
         var q = NameNormalizer.Normalize(query);
-        var digits = new string((query ?? "").Where(char.IsAsciiDigit).ToArray());
+        // Numbers are stored in international form, so a national prefix 0 is not searched for.
+        var digits = new string((query ?? "").Where(char.IsAsciiDigit).ToArray()).TrimStart('0');
         var list = new List<ContactListItem>();
         lock (_gate)
         {
@@ -127,25 +128,27 @@ public sealed partial class Repository
     public string InsertContactLocal(string name, string company)
     {
         var uuid = "";
+        var (first, last) = NameSort.SplitDisplayName(name);
         InTransaction(() => uuid = InsertLocal("contact", new()
         {
-            ["name"] = name.Trim(), ["company"] = company.Trim(), ["avatar_color"] = (long)Random.Shared.Next(),
-            ["created_at"] = Now(),
+            ["name"] = name.Trim(), ["first_name"] = first, ["last_name"] = last, ["company"] = company.Trim(),
+            ["avatar_color"] = (long)Random.Shared.Next(), ["created_at"] = Now(),
         }));
         return uuid;
     }
 
     /// <summary>
-    /// Sets one field of a contact: name, company, job_title, email, address, birthday (normalized
-    /// by <see cref="DateField.Normalize"/>) or bio.
+    /// Sets one field of a contact: name (its first and last name split from it), company,
+    /// job_title, email, address, birthday (normalized by <see cref="DateField.Normalize"/>) or bio.
     /// </summary>
     public void SetContactField(string id, string key, string? value)
     {
         if (!FieldColumns.TryGetValue(key, out var column)) throw new ArgumentException("unknown contact field: " + key, nameof(key));
-        object? stored = key == "birthday" ? DateField.Normalize(value) : (value ?? "").Trim();
+        var values = new Dictionary<string, object?> { [column] = key == "birthday" ? DateField.Normalize(value) : (value ?? "").Trim() };
+        if (key == "name") (values["first_name"], values["last_name"]) = NameSort.SplitDisplayName(value);
         InTransaction(() =>
         {
-            if (UuidOf(id) is { } uuid) Stamp("contact", uuid, new() { [column] = stored });
+            if (UuidOf(id) is { } uuid) Stamp("contact", uuid, values);
         });
     }
 
