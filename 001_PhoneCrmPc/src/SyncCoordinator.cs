@@ -48,7 +48,6 @@ public sealed partial class SyncCoordinator : ObservableObject
     public void Initialize()
     {
         if (Repository != null) return;
-        Directory.CreateDirectory(SettingsService.Dir);
         Repository = new Repository(Path.Combine(SettingsService.Dir, "crm.db"));
 
         RestoreSubscription();

@@ -12,7 +12,7 @@ public sealed partial class Repository
         lock (_gate)
         {
             using var cmd = Command("SELECT c.id, c.uuid, c.name, c.company, c.avatar_color," +
-                                    " (SELECT n.number FROM numbers n WHERE n.contact_uuid = c.uuid ORDER BY n.id LIMIT 1)," +
+                                    " " + FirstNumberSql + "," +
                                     " c.email, c.job_title, c.address, c.birthday, c.bio, c.first_name, c.last_name FROM contacts c");
             using var r = cmd.ExecuteReader();
             while (r.Read())
@@ -39,7 +39,7 @@ public sealed partial class Repository
         lock (_gate)
         {
             using (var cmd = Command("SELECT c.id, c.uuid, c.name, c.company, c.avatar_color," +
-                                     " (SELECT n.number FROM numbers n WHERE n.contact_uuid = c.uuid ORDER BY n.id LIMIT 1)" +
+                                     " " + FirstNumberSql +
                                      " FROM contacts c ORDER BY c.id"))
             using (var r = cmd.ExecuteReader())
                 while (r.Read())

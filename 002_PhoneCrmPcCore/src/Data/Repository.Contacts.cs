@@ -47,7 +47,7 @@ public sealed partial class Repository
         lock (_gate)
         {
             using var cmd = Command("SELECT c.id, c.uuid, c.name, c.avatar_color, c.company, c.tags," +
-                                    " (SELECT n.number FROM numbers n WHERE n.contact_uuid = c.uuid ORDER BY n.id LIMIT 1)," +
+                                    " " + FirstNumberSql + "," +
                                     " c.email, c.birthday, c.address, c.job_title, c.keep_in_touch_days," +
                                     " (SELECT count(*) FROM notes o WHERE o.contact_uuid = c.uuid)," +
                                     " c.language, c.pipeline, c.pipeline_since, c.archived, c.address_form, c.deal_value," +
@@ -108,7 +108,7 @@ public sealed partial class Repository
                 detail = new ContactDetail
                 {
                     Id = Text(r, 0), Uuid = uuid, Name = Text(r, 2), Company = Text(r, 3), JobTitle = Text(r, 4),
-                    Email = Text(r, 5), Address = Text(r, 6), Birthday = r.IsDBNull(7) || Text(r, 7).Length == 0 ? null : Text(r, 7),
+                    Email = Text(r, 5), Address = Text(r, 6), Birthday = Text(r, 7) is { Length: > 0 } birthday ? birthday : null,
                     Bio = Text(r, 8), AvatarColor = Long(r, 9) ?? 0,
                 };
             }

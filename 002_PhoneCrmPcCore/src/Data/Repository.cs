@@ -26,6 +26,9 @@ public sealed partial class Repository
         ["tag"] = ("tags", ["key", "label", "color"]),
     };
 
+    /// <summary>A contact's first number, in the order the numbers were added (for queries on contacts c).</summary>
+    private const string FirstNumberSql = "(SELECT n.number FROM numbers n WHERE n.contact_uuid = c.uuid ORDER BY n.id LIMIT 1)";
+
     private readonly SqliteConnection _db;
     private readonly object _gate = new();
     private SqliteTransaction? _tx;
@@ -108,9 +111,7 @@ public sealed partial class Repository
                 if (tomb is long gone && gone >= c.Hlc) continue;
                 if (c.Op == "delete")
                 {
-                    Exec($"DELETE FROM {e.Table} WHERE uuid = $u", ("$u", c.RowUuid));
-                    Exec("INSERT OR REPLACE INTO tombstones (entity, uuid, hlc) VALUES ($e, $u, $h)",
-                        ("$e", c.Entity), ("$u", c.RowUuid), ("$h", c.Hlc));
+                    Bury(c.Entity, c.RowUuid, c.Hlc);
                     continue;
                 }
                 var values = (c.Data ?? new()).Where(kv => e.Columns.Contains(kv.Key))
@@ -138,8 +139,7 @@ public sealed partial class Repository
     private void Stamp(string entity, string uuid, Dictionary<string, object?> values, bool insert = false)
     {
         var (table, columns) = Entities[entity];
-        var hlc = _hlc.Now();
-        SetMeta("hlc", hlc.ToString(CultureInfo.InvariantCulture));
+        var hlc = NextHlc();
         WriteRow(table, uuid, hlc, values, insert);
         var data = new Dictionary<string, object?>();
         using (var cmd = Command($"SELECT {string.Join(", ", columns)} FROM {table} WHERE uuid = $u", ("$u", uuid)))
@@ -152,12 +152,25 @@ public sealed partial class Repository
     /// <summary>Deletes one row and queues the delete.</summary>
     private void DeleteLocal(string entity, string uuid)
     {
+        var hlc = NextHlc();
+        Bury(entity, uuid, hlc);
+        Queue(entity, uuid, "delete", hlc, null);
+    }
+
+    /// <summary>A new clock value for a local write, kept so that a restart goes on after it.</summary>
+    private long NextHlc()
+    {
         var hlc = _hlc.Now();
         SetMeta("hlc", hlc.ToString(CultureInfo.InvariantCulture));
+        return hlc;
+    }
+
+    /// <summary>Deletes one row and keeps its clock, so that an older write cannot bring it back.</summary>
+    private void Bury(string entity, string uuid, long hlc)
+    {
         Exec($"DELETE FROM {Entities[entity].Table} WHERE uuid = $u", ("$u", uuid));
         Exec("INSERT OR REPLACE INTO tombstones (entity, uuid, hlc) VALUES ($e, $u, $h)",
             ("$e", entity), ("$u", uuid), ("$h", hlc));
-        Queue(entity, uuid, "delete", hlc, null);
     }
 
     private void Queue(string entity, string uuid, string op, long hlc, Dictionary<string, object?>? data) =>
