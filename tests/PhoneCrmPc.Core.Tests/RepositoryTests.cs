@@ -89,16 +89,20 @@ public sealed class RepositoryTests
     {
         var repo = NewRepo();
         var a = AddContact(repo, "Jean Dupont", number: "06 12 34 56 78");
-        var b = AddContact(repo, "Dupont Jean");
+        var b = AddContact(repo, "Dupont Jean", "Other Co");
         var c = AddContact(repo, "J. D.", number: "+33612345678");
         AddContact(repo, "Someone Else", number: "0700000000");
         repo.AddNote(b, "from b");
         repo.SetContactField(c, "email", "jd@x.fr");
+        repo.SetContactField(c, "company", "Third Co");
 
         var group = Assert.Single(repo.FindDuplicateGroups());
         Assert.Equal([a, b, c], group.Select(m => m.Id));
 
         repo.MergeContacts(a, [b, c]);
+        // Fields the kept card had empty take the first value among the others; its own stay.
+        var merged = repo.GetContactDetail(a)!;
+        Assert.Equal(("Jean Dupont", "Other Co", "jd@x.fr"), (merged.Name, merged.Company, merged.Email));
         Assert.Null(repo.GetContactDetail(b));
         Assert.Null(repo.GetContactDetail(c));
         Assert.Equal(2, repo.GetContactDetail(a)!.Numbers.Count);

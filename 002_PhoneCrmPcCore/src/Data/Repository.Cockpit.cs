@@ -71,8 +71,8 @@ public sealed partial class Repository
     }
 
     /// <summary>
-    /// Moves the numbers, notes, facts, tasks and links of the other contacts to the primary one,
-    /// then deletes the others.
+    /// Fills each field the primary contact has empty with the first value the others hold, in the
+    /// order given, moves their numbers, notes, facts, tasks and links to it, then deletes them.
     /// </summary>
     public void MergeContacts(string primaryId, IEnumerable<string> otherIds)
     {
@@ -82,6 +82,10 @@ public sealed partial class Repository
             foreach (var otherId in otherIds)
             {
                 if (otherId == primaryId || UuidOf(otherId) is not { } other) continue;
+                var filled = FieldColumns.Values.Where(c => ContactText(primary, c).Length == 0 && ContactText(other, c).Length > 0)
+                    .ToDictionary(c => c, c => (object?)ContactText(other, c));
+                if (filled.TryGetValue("name", out var name)) (filled["first_name"], filled["last_name"]) = NameSort.SplitDisplayName((string?)name);
+                if (filled.Count > 0) Stamp("contact", primary, filled);
                 foreach (var entity in new[] { "number", "note", "fact", "task", "link" })
                 {
                     var moved = new List<string>();
@@ -94,4 +98,8 @@ public sealed partial class Repository
             }
         });
     }
+
+    /// <summary>One text column of a contact (a column of <see cref="FieldColumns"/>), trimmed.</summary>
+    private string ContactText(string uuid, string column) =>
+        (Scalar($"SELECT {column} FROM contacts WHERE uuid = $u", ("$u", uuid)) as string ?? "").Trim();
 }
