@@ -94,10 +94,15 @@ public sealed class CallWatcher
             if (type == "news") { HandleNews(root); return; }
             if (type != "call") return;
             var state = root.TryGetProperty("state", out var sEl) ? sEl.GetString() : "ringing";
-            // An ended call triggers a sync instead of updating the popup, so the header keeps the
-            // last state it had.
-            if (state == "ended") { _ = SyncCoordinator.Instance.SyncNowAsync(); return; }
             var number = root.TryGetProperty("number", out var nEl) ? nEl.GetString() ?? "" : "";
+            // An ended call marks the current call of that number as ended (the header then offers
+            // only its close button) and triggers a sync.
+            if (state == "ended")
+            {
+                if (CallState.Instance.Current is { } ended && ended.Number == number) ended.State = "ended";
+                _ = SyncCoordinator.Instance.SyncNowAsync();
+                return;
+            }
             var direction = root.TryGetProperty("direction", out var dEl) ? dEl.GetString() ?? "incoming" : "incoming";
             var name = root.TryGetProperty("name", out var pEl) ? pEl.GetString() : null;
             ShowCall(number, direction, name, state ?? "ringing");
