@@ -93,19 +93,19 @@ public partial class MainWindow : FluentWindow
     private async void OnAnswer(object sender, RoutedEventArgs e)
     {
         var number = CallState.Instance.Current?.Number ?? "";
-        if (!await PhoneLink.AnswerAsync()) NotifyPhoneCommand(false, "pcCallAnswer", number);
+        NotifyPhoneCommand(await PhoneLink.AnswerAsync(), "pcCallAnswer", number);
     }
 
     private async void OnReject(object sender, RoutedEventArgs e)
     {
         var number = CallState.Instance.Current?.Number ?? "";
-        if (!await PhoneLink.RejectAsync()) NotifyPhoneCommand(false, "pcCallReject", number);
+        NotifyPhoneCommand(await PhoneLink.RejectAsync(), "pcCallReject", number);
     }
 
     private async void OnHangup(object sender, RoutedEventArgs e)
     {
         var number = CallState.Instance.Current?.Number ?? "";
-        if (!await PhoneLink.HangupAsync()) NotifyPhoneCommand(false, "pcCallHangup", number);
+        NotifyPhoneCommand(await PhoneLink.HangupAsync(), "pcCallHangup", number);
     }
 
     private void OnCloseCall(object sender, RoutedEventArgs e) => CallState.Instance.Current = null;
