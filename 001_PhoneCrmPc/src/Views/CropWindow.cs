@@ -14,8 +14,8 @@ public partial class CropWindow : FluentWindow
 {
     const double V = 360;
     /// <summary>
-    /// Source kept for its pixel size; Img is laid out at native pixels with no stretch so the
-    /// ScaleTransform alone sets the on-screen size.
+    /// Source kept for its pixel size; Img is laid out in a box of that pixel size and filled
+    /// whatever the bitmap's DPI, so the ScaleTransform alone sets the on-screen size.
     /// </summary>
     readonly BitmapSource _src;
     double _baseScale;
@@ -32,7 +32,7 @@ public partial class CropWindow : FluentWindow
         Img.Source = src;
         Img.Width = src.PixelWidth;
         Img.Height = src.PixelHeight;
-        Img.Stretch = Stretch.None;
+        Img.Stretch = Stretch.Fill;
         Img.HorizontalAlignment = HorizontalAlignment.Left;
         Img.VerticalAlignment = VerticalAlignment.Top;
         Loaded += (_, _) =>
