@@ -25,9 +25,6 @@ public sealed partial class SettingsViewModel : ObservableObject
     [ObservableProperty] private string _transcriptionEngine;
     [ObservableProperty] private double _enrichmentMinConfidence;
     [ObservableProperty] private string _meetingMicDevice;
-    [ObservableProperty] private bool _shareSpamReports;
-    [ObservableProperty] private bool _useCommunityBase;
-    [ObservableProperty] private bool _autoEnrichNewContacts;
     [ObservableProperty] private string _savedHint = "";
 
     /// <summary>The enrichment source switches, bound directly.</summary>
@@ -57,9 +54,6 @@ public sealed partial class SettingsViewModel : ObservableObject
         _transcriptionEngine = s.TranscriptionEngine;
         _enrichmentMinConfidence = s.EnrichmentMinConfidence;
         _meetingMicDevice = s.MeetingMicDevice;
-        _shareSpamReports = s.ShareSpamReports;
-        _useCommunityBase = s.UseCommunityBase;
-        _autoEnrichNewContacts = s.AutoEnrichNewContacts;
         Sources = s.EnrichmentSources;
 
         Languages = [new("", Loc.Instance.T("pcSettingsLanguageSystem")),
@@ -87,9 +81,6 @@ public sealed partial class SettingsViewModel : ObservableObject
         s.EnrichmentSources = Sources;
         s.EnrichmentMinConfidence = EnrichmentMinConfidence;
         s.MeetingMicDevice = MeetingMicDevice;
-        s.ShareSpamReports = ShareSpamReports;
-        s.UseCommunityBase = UseCommunityBase;
-        s.AutoEnrichNewContacts = AutoEnrichNewContacts;
         SettingsService.Save(s);
 
         Loc.Instance.SetLanguage(s.Language);
