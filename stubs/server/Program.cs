@@ -51,6 +51,7 @@ public static class Program
             await next();
         });
 
+        app.UseWebSockets();
         Routes.Map(app, store, adminSecret != null);
         app.Run();
     }
@@ -76,6 +77,15 @@ internal static class Routes
         EndpointFilterDelegate paid(EndpointFilterDelegate next) => ctx =>
             s.IsPaid ? next(ctx) : ValueTask.FromResult<object?>(Expired());
         Func<EndpointFilterFactoryContext, EndpointFilterDelegate, EndpointFilterDelegate> requirePaid = (_, next) => paid(next);
+        var feed = new Feed();
+
+        // ---------------------------------------------------------------- call and news feed
+        app.Map("/ws", async (HttpContext ctx) =>
+        {
+            if (!ctx.WebSockets.IsWebSocketRequest) { ctx.Response.StatusCode = StatusCodes.Status400BadRequest; return; }
+            using var ws = await ctx.WebSockets.AcceptWebSocketAsync();
+            await feed.Serve(ws, ctx.RequestAborted);
+        });
 
         // ---------------------------------------------------------------- sync
         app.MapPost("/api/sync", async (HttpRequest req) =>
@@ -319,13 +329,14 @@ internal static class Routes
             await Json.Read(req) is null ? Bad("body must be a JSON object") : Results.Json(new { images = Array.Empty<object>() }))
             .AddEndpointFilterFactory(requirePaid);
         app.MapPost("/api/enrich/coordonnees", async (HttpRequest req) =>
-            await Json.Read(req) is null
-                ? Bad("body must be a JSON object")
-                : Results.Json(new
-                {
-                    resultat = new { telephones = Array.Empty<object>(), emails = Array.Empty<object>(), profils = Array.Empty<object>() },
-                    sources = Array.Empty<object>(),
-                }));
+        {
+            if (await Json.Read(req) is not { } body) return Bad("body must be a JSON object");
+            lock (s.Gate)
+            {
+                var (telephones, emails, profils) = s.Coordinates(Json.Str(body, "name"), Json.Str(body, "company"));
+                return Results.Json(new { resultat = new { telephones, emails, profils }, sources = Array.Empty<object>() });
+            }
+        });
         app.MapPost("/api/enrich/inverse", async (HttpRequest req) =>
         {
             if (await Json.Read(req) is not { } body) return Bad("body must be a JSON object");
@@ -529,11 +540,24 @@ internal static class Routes
                 added.Add(new NewsItem(0, kind, Json.Str(i, "entity").Trim(), Json.Str(i, "title").Trim(),
                     Json.Str(i, "url"), Json.Str(i, "source"), Json.Str(i, "date")));
             }
+            List<int> ids;
             lock (s.Gate)
-            {
-                var ids = added.Select(n => { var item = n with { Id = s.NextNewsId++ }; s.News.Add(item); return item.Id; }).ToList();
-                return Results.Json(new { ids });
-            }
+                ids = added.Select(n => { var item = n with { Id = s.NextNewsId++ }; s.News.Add(item); return item.Id; }).ToList();
+            if (added.Count > 0)
+                await feed.Send(new { type = "news", count = added.Count, items = added.Select(n => new { entity = n.Entity }).ToList() });
+            return Results.Json(new { ids });
+        });
+        // The phone that reports its calls is not here: a test tells the feed of one.
+        app.MapPost("/stub/call", async (HttpRequest req) =>
+        {
+            if (await Json.Read(req) is not { } body) return Bad("body must be a JSON object");
+            var number = Json.Str(body, "number").Trim();
+            var state = Json.Str(body, "state");
+            if (Phone.Digits(number).Length == 0) return Bad("number is required");
+            if (state is not ("ringing" or "active" or "ended")) return Bad("state must be ringing, active or ended");
+            var direction = Json.Str(body, "direction") is { Length: > 0 } d ? d : "incoming";
+            var sockets = await feed.Send(new { type = "call", state, number, direction, name = Json.Str(body, "name") });
+            return Results.Json(new { sockets });
         });
         app.MapPost("/stub/sms", async (HttpRequest req) =>
         {

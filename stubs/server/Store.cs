@@ -1,6 +1,9 @@
-// Stand-in for the central PhoneCrmPc server: the in-memory store behind its routes, plus small
-// helpers (reading JSON bodies, matching phone numbers, checking booking settings, reading a
-// pasted LinkedIn profile). Everything is lost when the process stops.
+// Stand-in for the central PhoneCrmPc server: the in-memory store behind its routes, the /ws feed,
+// plus small helpers (reading JSON bodies, matching phone numbers, checking booking settings, reading
+// a pasted LinkedIn profile). Everything is lost when the process stops.
+using System.Globalization;
+using System.Net.WebSockets;
+using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
@@ -135,6 +138,32 @@ internal sealed class Store
         return null;
     }
 
+    /// <summary>
+    /// The numbers, e-mail and links of the synced contacts whose name matches (accents and case
+    /// aside) and, when a company is given, whose company matches too; empty lists without a name.
+    /// </summary>
+    public (List<object> Phones, List<object> Emails, List<object> Profiles) Coordinates(string name, string company)
+    {
+        var (phones, emails, profiles) = (new List<object>(), new List<object>(), new List<object>());
+        if (Fold(name).Length == 0) return (phones, emails, profiles);
+        foreach (var ((entity, uuid), c) in Rows)
+        {
+            if (entity != "contact" || c.Deleted || Fold(c.Col("name")) != Fold(name)) continue;
+            if (Fold(company).Length > 0 && Fold(c.Col("company")) != Fold(company)) continue;
+            foreach (var n in Live("number").Where(n => n.Col("contact_uuid") == uuid))
+                phones.Add(new { numero = n.Col("number"), libelle = n.Col("label"), source = "crm" });
+            if (c.Col("email").Trim() is { Length: > 0 } email) emails.Add(new { adresse = email, libelle = "", source = "crm" });
+            foreach (var l in Live("link").Where(l => l.Col("contact_uuid") == uuid))
+                profiles.Add(new { url = l.Col("value"), plateforme = l.Col("kind"), source = "crm" });
+        }
+        return (phones, emails, profiles);
+    }
+
+    /// <summary>Text without accents, in lower case and trimmed, for matching names.</summary>
+    private static string Fold(string s)
+        => new string(s.Trim().Normalize(NormalizationForm.FormD)
+            .Where(ch => CharUnicodeInfo.GetUnicodeCategory(ch) != UnicodeCategory.NonSpacingMark).ToArray()).ToLowerInvariant();
+
     /// <summary>Distinct companies plus distinct people among the synced contacts.</summary>
     public int WatchedEntities()
     {
@@ -192,6 +221,50 @@ internal sealed class Store
         var month = DateTimeOffset.UtcNow.ToString("yyyy-MM");
         if (EnrichMonth != month) { EnrichMonth = month; EnrichCount = 0; }
         EnrichCount++;
+    }
+}
+
+/// <summary>The open /ws sockets; each message goes to all of them as one text frame.</summary>
+internal sealed class Feed
+{
+    private readonly List<(WebSocket Socket, SemaphoreSlim Sending)> _sockets = [];
+
+    /// <summary>Keeps the socket in the feed until it closes; what the client sends is ignored.</summary>
+    public async Task Serve(WebSocket ws, CancellationToken ct)
+    {
+        var entry = (ws, new SemaphoreSlim(1, 1));
+        lock (_sockets) _sockets.Add(entry);
+        try
+        {
+            var buffer = new byte[1024];
+            while (ws.State == WebSocketState.Open)
+                if ((await ws.ReceiveAsync(buffer, ct)).MessageType == WebSocketMessageType.Close)
+                    await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+        }
+        catch (Exception e) when (e is WebSocketException or OperationCanceledException) { }
+        finally { lock (_sockets) _sockets.Remove(entry); }
+    }
+
+    /// <summary>Sends the message to every open socket, dropping those that closed; returns how many got it.</summary>
+    public async Task<int> Send(object message)
+    {
+        var bytes = JsonSerializer.SerializeToUtf8Bytes(message);
+        List<(WebSocket Socket, SemaphoreSlim Sending)> open;
+        lock (_sockets)
+        {
+            _sockets.RemoveAll(x => x.Socket.State != WebSocketState.Open);
+            open = [.. _sockets];
+        }
+        var sent = 0;
+        foreach (var (ws, sending) in open)
+        {
+            // A socket takes one send at a time.
+            await sending.WaitAsync();
+            try { await ws.SendAsync(bytes, WebSocketMessageType.Text, true, CancellationToken.None); sent++; }
+            catch (Exception e) when (e is WebSocketException or ObjectDisposedException) { lock (_sockets) _sockets.RemoveAll(x => x.Socket == ws); }
+            finally { sending.Release(); }
+        }
+        return sent;
     }
 }
 
@@ -293,7 +366,8 @@ internal static class LinkedIn
     private static readonly Regex Url = new(@"(?:https?://)?(?:[a-z0-9-]+\.)?linkedin\.com/in/[^\s""'<>()\[\]]+",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     private static readonly Regex Email = new(@"[A-Za-z0-9._%+-]+@[A-Za-z0-9.-]+\.[A-Za-z]{2,}", RegexOptions.CultureInvariant);
-    private static readonly Regex Tel = new(@"\+?\d[\d\s.()-]{7,}\d", RegexOptions.CultureInvariant);
+    // The separators between digits are spaces, dots, brackets and dashes within one line.
+    private static readonly Regex Tel = new(@"\+?\d(?:[\d.()-]|[^\S\r\n]){7,}\d", RegexOptions.CultureInvariant);
 
     public static Dictionary<string, object> Parse(string text, string hint)
     {
