@@ -145,11 +145,12 @@ internal sealed class Store
     public (List<object> Phones, List<object> Emails, List<object> Profiles) Coordinates(string name, string company)
     {
         var (phones, emails, profiles) = (new List<object>(), new List<object>(), new List<object>());
-        if (Fold(name).Length == 0) return (phones, emails, profiles);
+        var (wantedName, wantedCompany) = (Fold(name), Fold(company));
+        if (wantedName.Length == 0) return (phones, emails, profiles);
         foreach (var ((entity, uuid), c) in Rows)
         {
-            if (entity != "contact" || c.Deleted || Fold(c.Col("name")) != Fold(name)) continue;
-            if (Fold(company).Length > 0 && Fold(c.Col("company")) != Fold(company)) continue;
+            if (entity != "contact" || c.Deleted || Fold(c.Col("name")) != wantedName) continue;
+            if (wantedCompany.Length > 0 && Fold(c.Col("company")) != wantedCompany) continue;
             foreach (var n in Live("number").Where(n => n.Col("contact_uuid") == uuid))
                 phones.Add(new { numero = n.Col("number"), libelle = n.Col("label"), source = "crm" });
             if (c.Col("email").Trim() is { Length: > 0 } email) emails.Add(new { adresse = email, libelle = "", source = "crm" });

@@ -82,8 +82,9 @@ public sealed partial class Repository
             foreach (var otherId in otherIds)
             {
                 if (otherId == primaryId || UuidOf(otherId) is not { } other) continue;
-                var filled = FieldColumns.Values.Where(c => ContactText(primary, c).Length == 0 && ContactText(other, c).Length > 0)
-                    .ToDictionary(c => c, c => (object?)ContactText(other, c));
+                var (kept, merged) = (ContactTexts(primary), ContactTexts(other));
+                var filled = FieldColumns.Values.Where(c => kept[c].Length == 0 && merged[c].Length > 0)
+                    .ToDictionary(c => c, c => (object?)merged[c]);
                 if (filled.TryGetValue("name", out var name)) (filled["first_name"], filled["last_name"]) = NameSort.SplitDisplayName((string?)name);
                 if (filled.Count > 0) Stamp("contact", primary, filled);
                 foreach (var entity in new[] { "number", "note", "fact", "task", "link" })
@@ -99,7 +100,15 @@ public sealed partial class Repository
         });
     }
 
-    /// <summary>One text column of a contact (a column of <see cref="FieldColumns"/>), trimmed.</summary>
-    private string ContactText(string uuid, string column) =>
-        (Scalar($"SELECT {column} FROM contacts WHERE uuid = $u", ("$u", uuid)) as string ?? "").Trim();
+    /// <summary>A contact's <see cref="FieldColumns"/> as trimmed text, read in one query.</summary>
+    private Dictionary<string, string> ContactTexts(string uuid)
+    {
+        var columns = FieldColumns.Values.ToArray();
+        var texts = columns.ToDictionary(c => c, _ => "");
+        using var cmd = Command($"SELECT {string.Join(", ", columns)} FROM contacts WHERE uuid = $u", ("$u", uuid));
+        using var r = cmd.ExecuteReader();
+        if (r.Read())
+            for (var i = 0; i < columns.Length; i++) texts[columns[i]] = Text(r, i).Trim();
+        return texts;
+    }
 }
