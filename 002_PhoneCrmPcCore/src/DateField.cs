@@ -29,7 +29,8 @@ public static class DateField
         if (Regex.IsMatch(raw, @"^\d{4}-\d{2}-\d{2}$")) return raw;
         if (Regex.IsMatch(raw, @"^--\d{2}-\d{2}$")) return raw;
 
-        // Dots, slashes and dashes are all separators, read as day, month, year.
+        // Dots, slashes and dashes are all separators, read as day, month, year, or as year,
+        // month, day when the first part has four digits.
         var parts = raw.Split(['/', '-', '.']);
         try
         {
@@ -38,6 +39,8 @@ public static class DateField
                 var jour = int.Parse(parts[0]);
                 var mois = int.Parse(parts[1]);
                 var annee = int.Parse(parts[2]);
+                if (parts[0].Length == 4) (jour, annee) = (annee, jour);
+                if (mois is < 1 or > 12 || jour is < 1 or > 31) return raw;
                 // For example, "8/3/2015" becomes "2015-03-08" and "8.3.87" becomes "0087-03-08".
                 // A two-digit year is not expanded here.
                 return $"{annee:0000}-{mois:00}-{jour:00}";
@@ -46,6 +49,7 @@ public static class DateField
             {
                 var jour = int.Parse(parts[0]);
                 var mois = int.Parse(parts[1]);
+                if (mois is < 1 or > 12 || jour is < 1 or > 31) return raw;
                 // Two parts form a yearless birthday. For example, "15/04" becomes "--04-15".
                 return $"--{mois:00}-{jour:00}";
             }

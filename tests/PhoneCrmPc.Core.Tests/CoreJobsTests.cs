@@ -15,6 +15,7 @@ public sealed class CoreJobsTests
         Assert.Equal(5, DateInput.CaretAfterDigits("01/07/1987", 4));
         // Storage and display.
         Assert.Equal("2015-03-08", DateField.Normalize("8/3/2015"));
+        Assert.Equal("2015-03-08", DateField.Normalize("2015-3-8"));
         Assert.Equal("--04-15", DateField.Normalize("15/04"));
         Assert.Equal("11 mars 2018", DateField.Format("2018-03-11"));
         Assert.Equal("29 février", DateField.Format("--02-29"));

@@ -18,10 +18,8 @@ public sealed class Hlc
         _counter = lastHlc & CounterMask;
     }
 
-    /// <summary>
-    /// Read without the lock, so it can pair fields from different moments while Now() runs.
-    /// </summary>
-    public long Last => (_lastPhysical << 16) | _counter;
+    /// <summary>Read under the lock, so both fields come from the same moment.</summary>
+    public long Last { get { lock (_lock) return (_lastPhysical << 16) | _counter; } }
 
     public long Now()
     {
