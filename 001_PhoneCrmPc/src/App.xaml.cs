@@ -36,8 +36,8 @@ public partial class App : Application
                 }
                 catch { }
             }
-            // Opening the event fails if the primary has not created it yet; the request file
-            // stays on disk and is only read the next time the event is signalled.
+            // Opening the event fails if the primary has not created it yet; the primary then
+            // reads the request file once its listener has started.
             try { System.Threading.EventWaitHandle.OpenExisting(ShowEventName).Set(); } catch { }
             Shutdown();
             return;
@@ -71,6 +71,7 @@ public partial class App : Application
 
         if (!startMinimized) win.Show();
         StartShowListener();
+        DrainPendingDial();
         StartLinkedInReceiver();
         AppToasts.Init();
         TelProtocol.Register();
