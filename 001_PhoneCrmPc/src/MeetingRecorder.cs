@@ -108,7 +108,8 @@ public sealed class MeetingRecorder : IDisposable
         // While paused, audio is dropped and the meter keeps its last value; nothing reaches the
         // file.
         if (IsPaused) return;
-        _writer?.Write(e.Buffer, 0, e.BytesRecorded);
+        // Under _gate, so Stop or Cancel cannot dispose the writer in the middle of a write.
+        lock (_gate) _writer?.Write(e.Buffer, 0, e.BytesRecorded);
         short peakRaw = 0;
         for (var i = 0; i + 1 < e.BytesRecorded; i += 2)
         {
@@ -158,8 +159,8 @@ public sealed class MeetingRecorder : IDisposable
         try { _wave?.StopRecording(); } catch { }
         _wave?.Dispose(); _wave = null;
         // The writer is disposed before encoding so the WAV header is finalised and the file can
-        // be reopened.
-        _writer?.Dispose(); _writer = null;
+        // be reopened; under _gate, as the capture thread may still be delivering a buffer.
+        lock (_gate) { _writer?.Dispose(); _writer = null; }
         if (_wavPath is null || !File.Exists(_wavPath)) return null;
 
         // Un clic qui traine zero seconde : on n'envoie pas un meeting vide.
@@ -171,9 +172,12 @@ public sealed class MeetingRecorder : IDisposable
         {
             // Media Foundation must be started before EncodeToAac can run.
             MediaFoundationApi.Startup();
-            using (var wav = new AudioFileReader(_wavPath))
+            // The AAC encoder takes 16-bit PCM at 44.1 or 48 kHz only, so the 16 kHz capture is
+            // resampled on the way.
+            using (var wav = new WaveFileReader(_wavPath))
+            using (var pcm = new MediaFoundationResampler(wav, new WaveFormat(44100, 16, 1)))
             {
-                MediaFoundationEncoder.EncodeToAac(wav, mpath, 32000);
+                MediaFoundationEncoder.EncodeToAac(pcm, mpath, 32000);
             }
             // The WAV is deleted only after a successful encode; on failure the caller receives
             // the WAV instead.
@@ -196,7 +200,7 @@ public sealed class MeetingRecorder : IDisposable
         {
             try { _wave?.StopRecording(); } catch { }
             _wave?.Dispose(); _wave = null;
-            _writer?.Dispose(); _writer = null;
+            lock (_gate) { _writer?.Dispose(); _writer = null; }
             IsRecording = false;
             IsPaused = false;
         }
