@@ -374,6 +374,11 @@ public sealed partial class LinkedInImportViewModel : ObservableObject
             if (newId == null) return;
             contactId = newId;
             created = true;
+            // A second Apply completes the contact just created instead of creating another.
+            _targetContactId = newId;
+            MatchLabel = Loc.Instance.T("pcLinkedinTargetComplete", new Dictionary<string, object> { ["name"] = name });
+            CreateNew = false;
+            OnPropertyChanged(nameof(HasTarget));
         }
         else
         {
