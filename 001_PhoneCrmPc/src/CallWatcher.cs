@@ -57,18 +57,18 @@ public sealed class CallWatcher
                 var buffer = new byte[8192];
                 while (ws.State == WebSocketState.Open && !ct.IsCancellationRequested)
                 {
-                    var sb = new StringBuilder();
+                    using var bytes = new MemoryStream();
                     WebSocketReceiveResult r;
                     do
                     {
                         r = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), ct);
                         if (r.MessageType == WebSocketMessageType.Close) break;
-                        // Decoding each chunk separately can split a multi-byte UTF-8 character
-                        // across chunk boundaries.
-                        sb.Append(Encoding.UTF8.GetString(buffer, 0, r.Count));
+                        // The bytes are decoded once the message is whole, so a multi-byte UTF-8
+                        // character split across chunks stays intact.
+                        bytes.Write(buffer, 0, r.Count);
                     } while (!r.EndOfMessage);
                     if (r.MessageType == WebSocketMessageType.Close) break;
-                    var json = sb.ToString();
+                    var json = Encoding.UTF8.GetString(bytes.GetBuffer(), 0, (int)bytes.Length);
                     // Handle touches bindable state, so it runs on the UI thread; Invoke also
                     // keeps messages in arrival order.
                     System.Windows.Application.Current?.Dispatcher.Invoke(() => Handle(json));

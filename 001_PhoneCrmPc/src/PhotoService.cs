@@ -32,6 +32,8 @@ public sealed class PhotoService
     /// once.
     /// </summary>
     private readonly HashSet<string> _checked = new();
+    /// <summary>Uuids whose photo was set or removed on this PC in this session.</summary>
+    private readonly HashSet<string> _local = new();
 
     private PhotoService()
     {
@@ -89,8 +91,9 @@ public sealed class PhotoService
             File.WriteAllBytes(DiskPath(uuid), bytes);
             _mem[uuid] = Load(bytes);
             // A local choice marks the uuid as checked so a later server fetch does not overwrite
-            // it in this session.
+            // it in this session, and as local so a fetch already in flight does not either.
             _checked.Add(uuid);
+            _local.Add(uuid);
             Dispatch(() => PhotoChanged?.Invoke(uuid));
         }
         catch { }
@@ -103,6 +106,7 @@ public sealed class PhotoService
         catch { }
         _mem[uuid] = null;
         _checked.Add(uuid);
+        _local.Add(uuid);
         Dispatch(() => PhotoChanged?.Invoke(uuid));
     }
 
@@ -113,6 +117,7 @@ public sealed class PhotoService
             var c = Client();
             if (c is null) return;
             var bytes = await c.GetBytesAsync("photo_" + uuid + ".jpg");
+            if (_local.Contains(uuid)) return;
             if (bytes is null || bytes.Length == 0)
             {
                 // An empty blob means the photo was removed on the server; subscribers are

@@ -31,8 +31,8 @@ public partial class Avatar : UserControl
     {
         InitializeComponent();
         // PhotoService is a static singleton, so unsubscribing on Unloaded keeps it from holding
-        // closed avatars.
-        PhotoService.Instance.PhotoChanged += OnPhotoChanged;
+        // closed avatars; Loaded subscribes again and shows a photo that arrived meanwhile.
+        Loaded += delegate { PhotoService.Instance.PhotoChanged += OnPhotoChanged; ApplyPhoto(); };
         Unloaded += delegate { PhotoService.Instance.PhotoChanged -= OnPhotoChanged; };
     }
 

@@ -39,16 +39,16 @@ static class WhisperModels
         Download dl;
         lock (Gate)
         {
-            // Downloads are keyed by engine. Two engines that resolved to the same file would each
-            // start their own download into it.
-            if (!Downloads.TryGetValue(engine, out dl!))
+            // Downloads are keyed by file, so two engines that resolve to the same file share one
+            // download.
+            if (!Downloads.TryGetValue(file, out dl!))
             {
                 dl = new Download();
                 dl.Task = DownloadAsync(url, path, dl);
                 // The entry is removed on success, failure or fault alike, so a failed download
                 // can be retried by the next call.
-                dl.Task.ContinueWith(_ => { lock (Gate) Downloads.Remove(engine); }, TaskScheduler.Default);
-                Downloads[engine] = dl;
+                dl.Task.ContinueWith(_ => { lock (Gate) Downloads.Remove(file); }, TaskScheduler.Default);
+                Downloads[file] = dl;
             }
         }
         var relay = progress;

@@ -135,6 +135,7 @@ public sealed partial class VeilleViewModel : ObservableObject
             if (!g.Items.Remove(item)) continue;
             // Guarded so the counter never goes below zero.
             if (item.IsNew && NewCount > 0) NewCount--;
+            g.HasNew = g.Items.Any(x => x.IsNew);
             if (g.Items.Count == 0) Groups.Remove(g);
             break;
         }
