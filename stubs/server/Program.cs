@@ -1,5 +1,5 @@
 // Stand-in for the central PhoneCrmPc server: an in-memory minimal API serving the routes that the
-// clients of 002_PhoneCrmPcCore/src/Sync (and the PC's transcription call) use, so the desktop
+// clients of src/PhoneCrmPc.Core/Sync (and the PC's transcription call) use, so the desktop
 // program can be run and tested without the real server. It has no AI, no web search, no payment
 // and no transcription engine: such routes answer from the request or from what it stores.
 using System.Security.Cryptography;
