@@ -5,7 +5,7 @@ namespace PhoneCrmPc.Core;
 /// from linkedin.com/mypreferences/d/download-my-data — settings → "Données et
 /// export" → "Télécharger mes données" → "Vos contacts"). The same person query
 /// pages (linkedin.com/in/*) give her basic info for free: it's her data, she holds
-/// the file, she uploads it — nothing is scraped (compte directeur 26/05/2026).
+/// the file, she uploads it — nothing is scraped.
 ///
 /// LinkedIn's CSV gives firstname / lastname / profile URL / email / company /
 /// position / date connected — no phone. So it enriches an EXISTING contact's URL,

@@ -8,7 +8,7 @@ namespace PhoneCrmPc.Core;
 /// <summary>
 /// Receives LinkedIn page text (linkedin.com/in/*) from the connector extension. The UI text is written
 /// in French and MUST reach the app as UTF-8 — the WebView marshals string
-/// parameters as ANSI, which turns "œ" into "?" (see COVERAGE #14). HttpListener
+/// parameters as ANSI, which turns "œ" into "?". HttpListener
 /// hands us the raw bytes, so the body is decoded here and delivered
 /// through the Received callback.
 /// </summary>

@@ -26,9 +26,8 @@ public static class NameSort
     private static readonly HashSet<string> Particles = new(StringComparer.Ordinal)
     { "de", "van", "von", "der", "den", "d" };
 
-    /// Splits a displayed full name into first + rest for Settings v1 (display+order
-    /// are correct from day one; the surname-first display takes the real first/last
-    /// columns). A single word is all surname, no first (number-only gives nothing);
+    /// Splits a displayed full name into first + rest (the surname-first display takes
+    /// the real first/last columns). A single word is all surname, no first (number-only gives nothing);
     /// the rest is rejoined with single spaces. Trimmed.
     public static (string First, string Last) SplitDisplayName(string? name)
     {

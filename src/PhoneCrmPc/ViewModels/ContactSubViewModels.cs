@@ -1,4 +1,4 @@
-// ViewModel rows for the Contact detail view's addresses + links. Rule 14: built
+// ViewModel rows for the Contact detail view's addresses + links. Built
 // from the data layer here, so no Data type leaks into the XAML.
 using System.Collections.Generic;
 using System.Linq;

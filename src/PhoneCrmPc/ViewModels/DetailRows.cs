@@ -1,4 +1,4 @@
-// ViewModel rows for the read-only Contact detail view. Rule 14: every row is
+// ViewModel rows for the read-only Contact detail view. Every row is
 // built from the data layer here, so no Data type ever leaks into the XAML —
 // the DataTemplates bind only these strings.
 using PhoneCrmPc.Core;

@@ -9,7 +9,7 @@ using PhoneCrmPc.Localization;
 
 namespace PhoneCrmPc.ViewModels;
 
-/// <summary>Veille info (4.1) : fil d'actus depuis le Worker, regroupé par entité.</summary>
+/// <summary>Veille info : fil d'actus depuis le Worker, regroupé par entité.</summary>
 public sealed partial class VeilleViewModel : ObservableObject
 {
     private readonly Repository _repo;

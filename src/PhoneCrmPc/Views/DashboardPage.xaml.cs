@@ -7,7 +7,7 @@ using PhoneCrmPc.ViewModels;
 
 namespace PhoneCrmPc.Views;
 
-/// <summary>The cockpit (Carnet -> Tableau de bord) with its first wired doors.</summary>
+/// <summary>The cockpit (Carnet -> Tableau de bord) with its four doors.</summary>
 public partial class DashboardPage : Page
 {
     public DashboardPage()

@@ -2,7 +2,7 @@ using PhoneCrmPc.Core.Sync;
 
 namespace PhoneCrmPc.Core.Tests;
 
-public sealed class CoreJobsTests
+public sealed class CoreHelpersTests
 {
     [Fact]
     public void TypedDatesAreStoredAsIsoAndShownInFrench()
