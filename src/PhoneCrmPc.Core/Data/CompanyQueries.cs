@@ -1,7 +1,7 @@
 namespace PhoneCrmPc.Core.Data;
 
 /// <summary>
-/// Firmenkarte with its manual overrides applied on top of the extracted columns.
+/// Company card with its manual overrides applied on top of the extracted columns.
 /// </summary>
 public sealed record CompanyRecord(
     long Id,
@@ -38,7 +38,7 @@ public sealed record CompanyRecord(
 /// <summary>One timestamped company note, shown on the company card and timeline.</summary>
 public sealed record CompanyNoteItem(long Id, string Uuid, string Text, long At);
 
-/// <summary>Everything the Firmenkarte shows for one company.</summary>
+/// <summary>Everything the company card shows for one company.</summary>
 public sealed class CompanySummary
 {
     public string Name { get; init; } = "";

@@ -6,7 +6,7 @@ namespace PhoneCrmPc.Transcription;
 
 internal static class AudioDecode
 {
-    /// <summary>MP3（MediaFoundation 经 NAudio）→ 单声道 float PCM @16kHz，Whisper 输入格式。</summary>
+    /// <summary>MP3 (MediaFoundation through NAudio) → mono float PCM at 16 kHz, the input format Whisper takes.</summary>
     public static float[] Mp3ToMono16k(byte[] mp3)
     {
         using var ms = new MemoryStream(mp3);

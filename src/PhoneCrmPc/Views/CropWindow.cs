@@ -8,7 +8,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Wpf.Ui.Controls;
 
-/// Logo crop: the photo pans/zooms behind a fixed circular mask on a 360 stage; the result is
+/// Photo crop: the photo pans/zooms behind a fixed circular mask on a 360 stage; the result is
 /// the stage rendered at 512px as JPEG.
 public partial class CropWindow : FluentWindow
 {
