@@ -38,11 +38,11 @@ public static class AppToasts
         {
             // With no name the number appears on both lines unless a company is known.
             var who = string.IsNullOrWhiteSpace(name) ? number : name;   // named only when known, else the number
-            var through = string.IsNullOrWhiteSpace(company) ? number : company;
+            var secondLine = string.IsNullOrWhiteSpace(company) ? number : company;
             new ToastContentBuilder()
                 .AddArgument("action", "call")
                 .AddText("☎ " + who)
-                .AddText(through)
+                .AddText(secondLine)
                 .Show(t => { t.Tag = "call"; t.Group = "elririx"; });
         }
         catch { }

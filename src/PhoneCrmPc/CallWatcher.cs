@@ -139,7 +139,7 @@ public sealed class CallWatcher
         // Only the ringing phase of an incoming call raises a toast; active updates and outgoing
         // calls just refresh the header.
         if (state == "ringing" && direction == "incoming")     // arrival → desktop toast (named from contact + company)
-        { var p2 = CallState.Instance.Current!; AppToasts.IncomingCall(p2.Name, number, p2.Company); }
+        { var current = CallState.Instance.Current!; AppToasts.IncomingCall(current.Name, number, current.Company); }
         // The call header is bound to CallState.Instance.Current; the window may be
         // hidden in the tray, so bring it forward.
         (System.Windows.Application.Current?.MainWindow as MainWindow)?.ShowCall();

@@ -113,9 +113,9 @@ public sealed class MeetingRecorder : IDisposable
         short peakRaw = 0;
         for (var i = 0; i + 1 < e.BytesRecorded; i += 2)
         {
-            short sarr = (short)(e.Buffer[i] | (e.Buffer[i + 1] << 8));
+            short sample = (short)(e.Buffer[i] | (e.Buffer[i + 1] << 8));
             // Math.Abs(short.MinValue) throws an overflow, so -32768 is mapped to 32767 instead.
-            short a = sarr == short.MinValue ? short.MaxValue : Math.Abs(sarr);
+            short a = sample == short.MinValue ? short.MaxValue : Math.Abs(sample);
             if (a > peakRaw) peakRaw = a;
         }
         // Peak in dBFS against full scale 32768; e.g. peak 3277 gives about -20 dB. Zero samples

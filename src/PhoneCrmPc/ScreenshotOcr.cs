@@ -87,14 +87,14 @@ public static class ScreenshotOcr
     private static void AppendBand(List<string> lines, OcrResult result)
     {
         // Les dernieres lignes deja collectees : les premieres de cette bande peuvent les repeter (overlap).
-        var first = lines.Skip(System.Math.Max(0, lines.Count - 8)).ToList();
+        var lastLines = lines.Skip(Math.Max(0, lines.Count - 8)).ToList();
         var atBandStart = true;
         foreach (var ligne in result.Lines)
         {
             var txt = ligne.Text.Trim();
             if (txt.Length == 0) continue;
             // Skipping stops at the first new line, so later identical lines in the band are kept.
-            if (atBandStart && first.Contains(txt)) continue;
+            if (atBandStart && lastLines.Contains(txt)) continue;
             atBandStart = false;
             lines.Add(txt);
         }

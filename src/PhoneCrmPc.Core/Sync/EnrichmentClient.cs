@@ -241,10 +241,10 @@ public sealed class EnrichmentClient : ApiClientBase
         }
 
         // Articles : la source est mémorisée pour dédoublonner les actualités.
-        Array(sug, "articles", ArticleFrom, outList);
+        FlattenArray(sug, "articles", ArticleFrom, outList);
 
         // Dirigeants (nom — fonction).
-        Array(sug, "dirigeants", d =>
+        FlattenArray(sug, "dirigeants", d =>
         {
             var nom = Str(d, "nom").Trim();
             if (nom.Length == 0) return null;
@@ -256,7 +256,7 @@ public sealed class EnrichmentClient : ApiClientBase
         }, outList);
 
         // Actualités (date entre parenthèses), sans celles déjà servies en Article.
-        Array(sug, "actualites", n =>
+        FlattenArray(sug, "actualites", n =>
         {
             var t = Str(n, "titre").Trim();
             if (t.Length == 0) return null;
@@ -276,7 +276,7 @@ public sealed class EnrichmentClient : ApiClientBase
         }, outList);
 
         // À retenir.
-        Array(sug, "a_retenir", f =>
+        FlattenArray(sug, "a_retenir", f =>
         {
             var t = Str(f, "texte").Trim();
             if (t.Length == 0) return null;
@@ -284,7 +284,7 @@ public sealed class EnrichmentClient : ApiClientBase
         }, outList);
 
         // Profils publics — personne : lien (section perso).
-        Array(sug, "profils_publics", p =>
+        FlattenArray(sug, "profils_publics", p =>
         {
             var u = Str(p, "url").Trim();
             if (u.Length == 0) return null;
@@ -298,7 +298,7 @@ public sealed class EnrichmentClient : ApiClientBase
         }, outList);
 
         // Prises de parole — personne.
-        Array(sug, "prises_de_parole", p =>
+        FlattenArray(sug, "prises_de_parole", p =>
         {
             var t = Str(p, "titre").Trim();
             if (t.Length == 0) return null;
@@ -310,7 +310,7 @@ public sealed class EnrichmentClient : ApiClientBase
         }, outList);
 
         // Publications — personne.
-        Array(sug, "publications", p =>
+        FlattenArray(sug, "publications", p =>
         {
             var t = Str(p, "titre").Trim();
             if (t.Length == 0) return null;
@@ -322,7 +322,7 @@ public sealed class EnrichmentClient : ApiClientBase
         }, outList);
 
         // Centres d'intérêt — personne.
-        Array(sug, "centres_interet", p =>
+        FlattenArray(sug, "centres_interet", p =>
         {
             var v = Str(p, "valeur").Trim();
             if (v.Length == 0) return null;
@@ -334,7 +334,7 @@ public sealed class EnrichmentClient : ApiClientBase
         }, outList);
 
         // Proches — personne + relation.
-        Array(sug, "proches", p =>
+        FlattenArray(sug, "proches", p =>
         {
             var nom = Str(p, "nom").Trim();
             var rel = Str(p, "relation").Trim();
@@ -348,7 +348,7 @@ public sealed class EnrichmentClient : ApiClientBase
         }, outList);
 
         // Dates importantes : libellé + date ADDITIONNÉS dans Value (ligne unique).
-        Array(sug, "dates_importantes", p =>
+        FlattenArray(sug, "dates_importantes", p =>
         {
             var libelle = Str(p, "libelle").Trim();
             // The label is required, the date optional. Example: libelle "Anniversaire", date
@@ -369,7 +369,7 @@ public sealed class EnrichmentClient : ApiClientBase
     /// Non-object items and items the mapper rejects (null) are skipped; a missing or non-array key
     /// adds nothing.
     /// </summary>
-    private static void Array(JsonElement sug, string key, Func<JsonElement, EnrichSuggestion?> map, List<EnrichSuggestion> outList)
+    private static void FlattenArray(JsonElement sug, string key, Func<JsonElement, EnrichSuggestion?> map, List<EnrichSuggestion> outList)
     {
         if (!sug.TryGetProperty(key, out var arr) || arr.ValueKind != JsonValueKind.Array) return;
         foreach (var item in arr.EnumerateArray())

@@ -12,7 +12,7 @@ using Wpf.Ui.Controls;
 /// the stage rendered at 512px as JPEG.
 public partial class CropWindow : FluentWindow
 {
-    const double V = 360;
+    const double StageSize = 360;
     /// <summary>
     /// Source kept for its pixel size; Img is laid out in a box of that pixel size and filled
     /// whatever the bitmap's DPI, so the ScaleTransform alone sets the on-screen size.
@@ -40,9 +40,9 @@ public partial class CropWindow : FluentWindow
             int m = Math.Min(_src.PixelWidth, _src.PixelHeight);
             // Fit the shorter side to the 360 stage so the photo covers it. A 1200x800 photo gets
             // 0.45, showing 540x360, with 90 px offset horizontally to center it.
-            _baseScale = m > 0 ? V / m : 1;
-            _tx = (V - _src.PixelWidth * _baseScale) / 2;
-            _ty = (V - _src.PixelHeight * _baseScale) / 2;
+            _baseScale = m > 0 ? StageSize / m : 1;
+            _tx = (StageSize - _src.PixelWidth * _baseScale) / 2;
+            _ty = (StageSize - _src.PixelHeight * _baseScale) / 2;
             SetZoom(1);
         };
     }
@@ -53,9 +53,9 @@ public partial class CropWindow : FluentWindow
         // zoom about the circle center so the same spot stays under the ring
         double oldS = Scale.ScaleX <= 0 ? _baseScale : Scale.ScaleX;
         double ns = _baseScale * z;
-        double kx = (V / 2 - _tx) / oldS, ky = (V / 2 - _ty) / oldS;
-        _tx = V / 2 - kx * ns;
-        _ty = V / 2 - ky * ns;
+        double kx = (StageSize / 2 - _tx) / oldS, ky = (StageSize / 2 - _ty) / oldS;
+        _tx = StageSize / 2 - kx * ns;
+        _ty = StageSize / 2 - ky * ns;
         // The busy flag stops the slider's ValueChanged from re-entering SetZoom while the value
         // is set here.
         _busy = true; Zoom.Value = z; _busy = false;
@@ -70,8 +70,8 @@ public partial class CropWindow : FluentWindow
     void Clamp()
     {
         double w = _src.PixelWidth * Scale.ScaleX, h = _src.PixelHeight * Scale.ScaleY;
-        _tx = Math.Min(0, Math.Max(V - w, _tx));
-        _ty = Math.Min(0, Math.Max(V - h, _ty));
+        _tx = Math.Min(0, Math.Max(StageSize - w, _tx));
+        _ty = Math.Min(0, Math.Max(StageSize - h, _ty));
         Trans.X = _tx;
         Trans.Y = _ty;
     }
@@ -118,9 +118,9 @@ public partial class CropWindow : FluentWindow
     {
         // The stage is rendered at 512 px by raising the DPI by 512/360, so the output matches
         // what the user framed.
-        double sc = 1024.0 / 720.0; // 360 stage -> 512 output
+        double sc = 512.0 / StageSize;
         var rtb = new RenderTargetBitmap(
-            (int)Math.Round(V * sc), (int)Math.Round(V * sc), 96 * sc, 96 * sc, PixelFormats.Pbgra32);
+            (int)Math.Round(StageSize * sc), (int)Math.Round(StageSize * sc), 96 * sc, 96 * sc, PixelFormats.Pbgra32);
         rtb.Render(PhotoLayer);
         var enc = new JpegBitmapEncoder { QualityLevel = 88 };
         enc.Frames.Add(BitmapFrame.Create(rtb));
