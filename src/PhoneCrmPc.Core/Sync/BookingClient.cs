@@ -77,8 +77,8 @@ public sealed class BookingClient : ApiClientBase
         // Phone and e-mail are only added when they hold non-blank text, so blank or null values
         // never reach the server as empty strings that could overwrite a stored one.
         var corps = new Dictionary<string, object?> { ["contactId"] = contactId, ["name"] = name };
-        if (!string.IsNullOrWhiteSpace(phone)) corps["phone"] = phone!.Trim();
-        if (!string.IsNullOrWhiteSpace(email)) corps["email"] = email!.Trim();
+        if (!string.IsNullOrWhiteSpace(phone)) corps["phone"] = phone.Trim();
+        if (!string.IsNullOrWhiteSpace(email)) corps["email"] = email.Trim();
 
         using var req = JsonPost("/api/booking/invite", corps);
         using var resp = await Http.SendAsync(req, ct);

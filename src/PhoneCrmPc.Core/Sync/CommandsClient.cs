@@ -30,7 +30,7 @@ public sealed class CommandsClient : ApiClientBase
     public Task<bool> AnswerAsync(bool speaker = true, CancellationToken ct = default)
         => SendAsync(speaker
             ? new { type = "answer", speaker = "1" }
-            : (object)new { type = "answer" }, ct);
+            : new { type = "answer" }, ct);
 
     public Task<bool> HangupAsync(CancellationToken ct = default)
         => SendAsync(new { type = "hangup" }, ct);
@@ -42,7 +42,7 @@ public sealed class CommandsClient : ApiClientBase
     public Task<bool> RejectAsync(string? smsBody = null, CancellationToken ct = default)
         => SendAsync(string.IsNullOrWhiteSpace(smsBody)
             ? new { type = "reject" }
-            : (object)new { type = "reject", smsBody }, ct);
+            : new { type = "reject", smsBody }, ct);
 
     /// <summary>
     /// Affiche la fiche d'un numéro SUR LE POSTE de l'opératrice. Vaut aussi bien pour un client

@@ -292,7 +292,7 @@ public sealed class EnrichmentClient : ApiClientBase
             return new EnrichSuggestion
             {
                 Label = platform.Length == 0 ? "Profil public" : "Profil " + platform,
-                Value = u, Confidence = 0.8, Source = Str(p, "source").Length > 0 ? Str(p, "source")! : u,
+                Value = u, Confidence = 0.8, Source = Str(p, "source").Length > 0 ? Str(p, "source") : u,
                 Section = "perso", Target = "link"
             };
         }, outList);

@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Whisper.net;
-using WhisperFactory = Whisper.net.WhisperFactory;
 using PhoneCrmPc.Core;
 using PhoneCrmPc.Core.Sync;
 
@@ -80,7 +79,7 @@ public sealed class TranscriptionService
             // Empty or whitespace text is never written, so an existing transcription is not
             // replaced by an empty one.
             if (string.IsNullOrWhiteSpace(text)) return null;
-            var client = new BlobClient(settings.ServerUrl, settings.SyncSecret, null);
+            var client = new BlobClient(settings.ServerUrl, settings.SyncSecret);
             // This is a read-modify-write: the other fields of the JSON are kept and only the two
             // transcription keys are replaced. A missing or empty record starts from an empty
             // object.
@@ -101,7 +100,7 @@ public sealed class TranscriptionService
     static async Task<string?> TranscribeLocallyAsync(AppSettings settings, string audioKey, Action<string, double>? progress, CancellationToken ct)
     {
         progress?.Invoke("Téléchargement de l'audio…", -1);
-        var bytes = await new BlobClient(settings.ServerUrl, settings.SyncSecret, null).GetMp3Async(audioKey, ct);
+        var bytes = await new BlobClient(settings.ServerUrl, settings.SyncSecret).GetMp3Async(audioKey, ct);
         if (bytes is null) return null;
         // The model is checked only after the audio download, so an audio that cannot be fetched
         // never triggers a large model download. Fraction is -1 when the server gives no

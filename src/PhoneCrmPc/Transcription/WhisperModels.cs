@@ -51,13 +51,12 @@ static class WhisperModels
                 Downloads[file] = dl;
             }
         }
-        var relay = progress;
-        if (relay is not null)
+        if (progress is not null)
         {
-            dl.Progress += relay;
+            dl.Progress += progress;
             // Done > 0 means at least one chunk has arrived. Before that there is nothing to
             // replay.
-            if (dl.Done > 0) relay(dl.Done, dl.Total); // rattrape l'état dans le cas où le fil a démarré avant l'abonnement
+            if (dl.Done > 0) progress(dl.Done, dl.Total); // rattrape l'état dans le cas où le fil a démarré avant l'abonnement
         }
         try
         {
@@ -67,7 +66,7 @@ static class WhisperModels
         }
         finally
         {
-            if (relay is not null) dl.Progress -= relay;
+            if (progress is not null) dl.Progress -= progress;
         }
     }
 

@@ -103,12 +103,12 @@ public sealed partial class CockpitViewModel : ObservableObject
         _ranking.Where(x => x.Pct < 80 && !ReviewQueue.Instance.IsInFlight(x.Id) && !ReviewQueue.Instance.HasEntry(x.Id))
                 .Take(5)
                 .Select(x => new BatchContact(x.Id, string.IsNullOrWhiteSpace(x.Name) ? x.Company : x.Name,
-                    new PhoneCrmPc.Core.Sync.EnrichInput(x.Name, x.Company, x.Number, x.Email, x.JobTitle)))
+                    new EnrichInput(x.Name, x.Company, x.Number, x.Email, x.JobTitle)))
                 .ToList();
 
     public async Task LoadVeilleAsync()
     {
-        var s = PhoneCrmPc.Core.SettingsService.Load();
+        var s = SettingsService.Load();
         // Without a server address and sync secret the feed is skipped entirely and the previous
         // counts and news stay as they were.
         if (string.IsNullOrWhiteSpace(s.ServerUrl) || string.IsNullOrWhiteSpace(s.SyncSecret)) return;

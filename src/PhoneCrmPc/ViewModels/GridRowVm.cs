@@ -71,7 +71,6 @@ public sealed partial class GridRowVm : ObservableObject
     {
         get
         {
-            var loc = Localization.Loc.Instance;
             if (Pipeline == null) return "—";
             // An unknown stage key falls back to the prospect label, while HasPipeline stays true
             // for any non-null key.
@@ -83,7 +82,7 @@ public sealed partial class GridRowVm : ObservableObject
                 "lost" => "pcDataPipeLost",
                 _ => "pcDataPipeProspect"
             };
-            var label = loc.T(key);
+            var label = Loc.Instance.T(key);
             if (PipelineSince is { } since && since > 0)
             {
                 // Age in whole days since PipelineSince, a Unix time in milliseconds (86 400 000

@@ -45,7 +45,7 @@ public sealed partial class VeilleViewModel : ObservableObject
         // Both a server URL and a sync secret are required; without either, every action skips the
         // server.
         if (string.IsNullOrWhiteSpace(settings.ServerUrl) || string.IsNullOrWhiteSpace(settings.SyncSecret)) return null;
-        return new VeilleClient(settings.ServerUrl, settings.SyncSecret, null);
+        return new VeilleClient(settings.ServerUrl, settings.SyncSecret);
     }
 
     // ----------------------------------------------------------- Actions
